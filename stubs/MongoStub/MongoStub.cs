@@ -252,9 +252,10 @@ namespace MongoStub
             var upserted = new BsonArray();
             for (int i = 0; i < updates.Count; i++)
             {
-                var q = updates[i]["q"].AsBsonDocument;
-                var u = updates[i]["u"].AsBsonDocument;
-                var found = match(coll, q, updates[i].AsBsonDocument.GetValue("multi", false).ToBoolean());
+                var statement = updates[i].AsBsonDocument;
+                var q = statement["q"].AsBsonDocument;
+                var u = statement["u"].AsBsonDocument;
+                var found = match(coll, q, statement.GetValue("multi", false).ToBoolean());
                 foreach (int p in found)
                 {
                     var updated = apply(coll.docs[p], u);
@@ -265,7 +266,7 @@ namespace MongoStub
                     }
                     n++;
                 }
-                if (found.Count == 0 && updates[i].AsBsonDocument.GetValue("upsert", false).ToBoolean())
+                if (found.Count == 0 && statement.GetValue("upsert", false).ToBoolean())
                 {
                     var id = q.GetValue("_id", ObjectId.GenerateNewId());
                     coll.ids[id] = coll.docs.Count;
@@ -339,13 +340,13 @@ namespace MongoStub
             {
                 cursor.pos++;
             }
-            cursors.Remove(id);
             if (cursor.pos < docs.Count)
             {
                 cursors[id] = cursor;
             }
             else
             {
+                cursors.Remove(id);
                 id = 0;
             }
             var result = new BsonDocument { { name, documents }, { "id", id }, { "ns", cursor.ns } };
