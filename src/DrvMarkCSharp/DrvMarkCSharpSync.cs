@@ -76,7 +76,7 @@ namespace DrvMarkCSharp
         static void logResults(IMongoDatabase logdb, BsonDocument updateobj)
         {
             var collection = logdb.GetCollection<BsonDocument>("driver");
-            var result = collection.UpdateOne(
+            collection.UpdateOne(
                 new BsonDocument("_id", language),
                 new BsonDocument("$max", updateobj),
                 new UpdateOptions { IsUpsert = true });
